@@ -599,7 +599,7 @@ internal static class LevelTracker
 
     /// <summary>Hra předmětu nastavila novou hodnotu; rozdíl proti aktuální se bere jako obnova.</summary>
     public static void OnValueReset(ValuableObject valuable, float oldOriginal, float oldCurrent,
-        bool gameAddsOnlyIncrease = true)
+        bool restartRunning = true)
     {
         var record = Get(valuable);
         // Resets after extraction, destruction or absorption are ignored.
@@ -609,7 +609,7 @@ internal static class LevelTracker
         }
 
         // Snížení původní hodnoty se do kvóty hry nepromítne (zjištěno z logů).
-        if (gameAddsOnlyIncrease)
+        if (restartRunning)
         {
             // Only decreases add to the offset. Example: original $1,000 reset to $800 adds $200,
             // while an increase adds nothing.

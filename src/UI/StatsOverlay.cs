@@ -128,6 +128,12 @@ internal sealed class StatsOverlay : MonoBehaviour
         }
 
         var menu = SemiFunc.MenuLevel();
+        // Leaving to the main menu mid-level ends that level; Finish ignores a level that has ended.
+        if (menu)
+        {
+            LevelTracker.Finish(EndReason.Left);
+        }
+
         var inLevel = SemiFunc.RunIsLevel();
         _inLevel = inLevel;
         var level = LevelGenerator.Instance;
@@ -560,7 +566,7 @@ internal sealed class StatsOverlay : MonoBehaviour
         GUILayout.Label(Tr.T(TextId.LevelStatistics), _title);
 
         var reason = Tr.Reason(s.Reason);
-        GUILayout.Label(s.Reason == EndReason.Failed ? $"<color=#ff6b6b>{reason}</color>" : reason, _subtitle);
+        GUILayout.Label(s.Reason == EndReason.LevelFailed ? $"<color=#ff6b6b>{reason}</color>" : reason, _subtitle);
 
         GUILayout.Space(8);
         Row($"<b>{Tr.T(TextId.TotalInLevel)}</b>", s.Total.Count, s.Total.Value, true, TextId.ExplTotalInLevel);

@@ -122,8 +122,8 @@ namespace ItemStats.UI
         {
             return reason switch
             {
-                EndReason.Completed => T(TextId.LevelCompleted),
-                EndReason.Failed => T(TextId.LevelFailed),
+                EndReason.LevelCompleted => T(TextId.LevelCompleted),
+                EndReason.LevelFailed => T(TextId.LevelFailed),
                 EndReason.Left => T(TextId.LeftLevel),
                 _ => T(TextId.CurrentState)
             };
