@@ -83,7 +83,7 @@ static class Program
         new GameObject("Spike Trap").AddComponent<HurtCollider>().HitPhysObject(clock, HurtCollider.BreakImpact.Medium);
         Wait(0.5f);
 
-        Console.WriteLine("== Alice opens the cosmetic box's crate and puts the bottle into the valuable box");
+        Console.WriteLine("== Alice picks up the cosmetic box, then puts the bottle into the valuable box");
         Grab(cosmetic.GetComponent<PhysGrabObject>(), local);
         Grab(bottle, local);
         box.GetComponent<ItemValuableBox>().StartAbsorbLocal(bottle);
