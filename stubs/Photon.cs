@@ -20,11 +20,10 @@ namespace ExitGames.Client.Photon
     {
     }
 
+    /// <summary>Everything here goes over TCP, so every send is reliable.</summary>
     public struct SendOptions
     {
-        public bool Reliability;
-
-        public static readonly SendOptions SendReliable = new SendOptions { Reliability = true };
+        public static readonly SendOptions SendReliable = default;
     }
 
     public class EventData
@@ -42,8 +41,6 @@ namespace Photon.Realtime
     public enum ReceiverGroup
     {
         Others = 0,
-        All = 1,
-        MasterClient = 2,
     }
 
     public class RaiseEventOptions
@@ -168,18 +165,8 @@ namespace Photon.Pun
                 return false;
             }
 
-            var message = new object[] { "event", eventCode, eventContent, LocalPlayer.ActorNumber };
-            var receivers = raiseEventOptions?.Receivers ?? ReceiverGroup.Others;
-            if (receivers == ReceiverGroup.All || (receivers == ReceiverGroup.MasterClient && IsMasterClient))
-            {
-                Deliver(message);
-            }
-
-            if (receivers != ReceiverGroup.MasterClient || !IsMasterClient)
-            {
-                Broadcast(message, null);
-            }
-
+            // Every caller sends to the others, which is all this stand-in does.
+            Broadcast(new object[] { "event", eventCode, eventContent, LocalPlayer.ActorNumber }, null);
             return true;
         }
 

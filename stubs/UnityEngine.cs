@@ -134,7 +134,6 @@ namespace UnityEngine
     {
         public GameObject gameObject { get; private set; }
         public Transform transform => gameObject.transform;
-        public string tag => gameObject.tag;
 
         internal void Attach(GameObject go)
         {
@@ -317,8 +316,6 @@ namespace UnityEngine
 
         public static float Distance(Vector3 a, Vector3 b) =>
             (float)Math.Sqrt((a.x - b.x) * (a.x - b.x) + (a.y - b.y) * (a.y - b.y) + (a.z - b.z) * (a.z - b.z));
-
-        public override string ToString() => $"({x:F1}, {y:F1}, {z:F1})";
     }
 
     public struct Quaternion
@@ -329,9 +326,7 @@ namespace UnityEngine
     /// <summary>Only carried through: the overlay sets it and restores it; nothing is drawn.</summary>
     public struct Matrix4x4
     {
-        public Vector3 Scale;
-
-        public static Matrix4x4 TRS(Vector3 position, Quaternion rotation, Vector3 scale) => new Matrix4x4 { Scale = scale };
+        public static Matrix4x4 TRS(Vector3 position, Quaternion rotation, Vector3 scale) => default;
     }
 
     public struct Rect
