@@ -103,8 +103,9 @@ namespace Photon.Pun
         /// <summary>Creates the room as master client, listening on 127.0.0.1 at the given port.</summary>
         public static void CreateRoom(int port)
         {
-            _listener = new TcpListener(IPAddress.Loopback, port);
-            _listener.Start();
+            // The thread keeps its own listener, as the field is cleared when the room closes.
+            var listener = _listener = new TcpListener(IPAddress.Loopback, port);
+            listener.Start();
             LocalPlayer = new Player { ActorNumber = MasterActorNumber };
             CurrentRoom = new Room();
             EnsureHandler();
@@ -114,7 +115,7 @@ namespace Photon.Pun
                 {
                     while (true)
                     {
-                        Open(_listener.AcceptTcpClient());
+                        Open(listener.AcceptTcpClient());
                     }
                 }
                 catch (Exception e) when (e is SocketException || e is ObjectDisposedException || e is InvalidOperationException)
@@ -176,6 +177,15 @@ namespace Photon.Pun
             while (Inbox.TryDequeue(out var item))
             {
                 var (from, message) = item;
+                lock (Links)
+                {
+                    // What a link of a room already left sent says nothing of the room now.
+                    if (!Links.Contains(from))
+                    {
+                        continue;
+                    }
+                }
+
                 switch ((string)message[0])
                 {
                     case "join":
@@ -339,7 +349,7 @@ namespace Photon.Pun
                         _writer.Write(buffer.ToArray());
                         _writer.Flush();
                     }
-                    catch (IOException)
+                    catch (Exception e) when (e is IOException || e is ObjectDisposedException)
                     {
                         // The reader thread reports the closed link.
                     }
