@@ -125,10 +125,20 @@ namespace Photon.Pun
             }) { IsBackground = true }.Start();
         }
 
-        /// <summary>Joins the room on 127.0.0.1 at the given port; true once the master client welcomed us.</summary>
+        /// <summary>Joins the room on 127.0.0.1 at the given port; true once the master client welcomed us, false where no room listens.</summary>
         public static bool JoinRoom(int port, int timeoutMs = 10000)
         {
-            var link = Open(new TcpClient(IPAddress.Loopback.ToString(), port));
+            TcpClient client;
+            try
+            {
+                client = new TcpClient(IPAddress.Loopback.ToString(), port);
+            }
+            catch (SocketException)
+            {
+                return false;
+            }
+
+            var link = Open(client);
             link.Send(new object[] { "join" });
             EnsureHandler();
             var until = DateTime.UtcNow.AddMilliseconds(timeoutMs);

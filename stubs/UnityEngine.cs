@@ -41,7 +41,16 @@ namespace UnityEngine
 
         public override string ToString() => name;
 
+        // Unity's rule: Destroy only marks the object; the engine takes it apart after the frame's Update.
         public static void Destroy(Object obj)
+        {
+            if (Alive(obj))
+            {
+                EngineLoop.Doomed.Add(obj);
+            }
+        }
+
+        internal static void DestroyNow(Object obj)
         {
             if (!Alive(obj))
             {
@@ -52,12 +61,12 @@ namespace UnityEngine
             {
                 foreach (var child in go.transform.Children.ToList())
                 {
-                    Destroy(child.gameObject);
+                    DestroyNow(child.gameObject);
                 }
 
                 foreach (var component in go.Components.ToList())
                 {
-                    Destroy(component);
+                    DestroyNow(component);
                 }
 
                 go.transform.SetParent(null);
@@ -186,8 +195,12 @@ namespace UnityEngine
     public static class EngineLoop
     {
         internal static readonly List<MonoBehaviour> Behaviours = new List<MonoBehaviour>();
+        internal static readonly List<Object> Doomed = new List<Object>();
 
-        /// <summary>One frame: Start where due, Update, then OnGUI, whose labels stay readable until the next frame.</summary>
+        /// <summary>
+        /// One frame: Start where due, Update, the objects destroyed since the last frame's Update taken apart,
+        /// then OnGUI, whose labels stay readable until the next frame.
+        /// </summary>
         public static void Step(float seconds = 1f / 60f)
         {
             Time.time += seconds;
@@ -209,6 +222,13 @@ namespace UnityEngine
                 {
                     Send(behaviour, "Update");
                 }
+            }
+
+            while (Doomed.Count > 0)
+            {
+                var doomed = Doomed[0];
+                Doomed.RemoveAt(0);
+                Object.DestroyNow(doomed);
             }
 
             GUI.Labels.Clear();

@@ -106,18 +106,26 @@ public class JobTests
     {
         NewLevel();
         var item = Valuable(1000f);
+        var broken = Valuable(600f);
+        var alice = Player("Alice");
         var cosmetic = Thing("Cosmetic Box");
         cosmetic.AddComponent<CosmeticWorldObject>();
         Step();
         item.Detector().BreakRPC(400f, true);
+        broken.GrabStarted(alice);
 
         item.Detector().DestroyObject();
+        // A break that takes the whole value destroys the valuable inside BreakRPC.
+        broken.Detector().BreakRPC(600f, true);
         cosmetic.GetComponent<PhysGrabObjectImpactDetector>().DestroyObject();
+        Step();
 
         var stats = Stats();
-        Assert.Equal((1, 1000f), (stats.Destroyed.Count, stats.Destroyed.Value));
-        Assert.Equal(1000f, stats.Damaged.Value);
+        Assert.Equal((2, 1600f), (stats.Destroyed.Count, stats.Destroyed.Value));
+        Assert.Equal(1600f, stats.Damaged.Value);
+        Assert.Equal(600f, stats.Cause(CauseKind.Player, "Alice"));
         Assert.Equal(1, stats.Cosmetics.Destroyed);
+        Assert.DoesNotContain("[Error", Log);
     }
 
     [Fact]
