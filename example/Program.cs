@@ -39,7 +39,12 @@ static class Program
         if (args.FirstOrDefault() == "--host")
         {
             _networked = true;
-            PhotonNetwork.CreateRoom(port);
+            if (!PhotonNetwork.CreateRoom(port))
+            {
+                Console.WriteLine($"Port {port} is taken");
+                return 1;
+            }
+
             Console.WriteLine($"Room open on port {port}, waiting for a player to join");
             while (PhotonNetwork.CurrentRoom.PlayerCount < 2)
             {

@@ -100,12 +100,20 @@ namespace Photon.Pun
         /// <summary>Raised on the main thread when this player is no longer in the room (the host left).</summary>
         public static event Action LeftRoom;
 
-        /// <summary>Creates the room as master client, listening on 127.0.0.1 at the given port.</summary>
-        public static void CreateRoom(int port)
+        /// <summary>Creates the room as master client, listening on 127.0.0.1 at the given port; false where the port is taken.</summary>
+        public static bool CreateRoom(int port)
         {
             // The thread keeps its own listener, as the field is cleared when the room closes.
             var listener = _listener = new TcpListener(IPAddress.Loopback, port);
-            listener.Start();
+            try
+            {
+                listener.Start();
+            }
+            catch (SocketException)
+            {
+                return false;
+            }
+
             LocalPlayer = new Player { ActorNumber = MasterActorNumber };
             CurrentRoom = new Room();
             EnsureHandler();
@@ -123,6 +131,7 @@ namespace Photon.Pun
                     // The listener was stopped.
                 }
             }) { IsBackground = true }.Start();
+            return true;
         }
 
         /// <summary>Joins the room on 127.0.0.1 at the given port; true once the master client welcomed us, false where no room listens.</summary>
