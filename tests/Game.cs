@@ -90,7 +90,7 @@ internal static class Game
         return grabber;
     }
 
-    public static ValuableObject V(this PhysGrabObject grab) => grab.GetComponent<ValuableObject>();
+    public static ValuableObject ValuableObject(this PhysGrabObject grab) => grab.GetComponent<ValuableObject>();
 
     public static PhysGrabObjectImpactDetector Detector(this PhysGrabObject grab) => grab.GetComponent<PhysGrabObjectImpactDetector>();
 

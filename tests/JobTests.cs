@@ -24,7 +24,7 @@ public class JobTests
     {
         NewLevel();
         Valuable(1000f);
-        Valuable(0f, "Tax Refund").V().dollarValueOverride = 500;
+        Valuable(0f, "Tax Refund").ValuableObject().dollarValueOverride = 500;
         Valuable(700f, "Orb").gameObject.AddComponent<EnemyValuable>();
         Step();
 
@@ -139,9 +139,9 @@ public class JobTests
         healed.Detector().BreakRPC(300f, true);
         healed.Detector().HealLogic(100f);
         reset.Detector().BreakRPC(500f, true);
-        reset.V().DollarValueSetRPC(1000f);
+        reset.ValuableObject().DollarValueSetRPC(1000f);
         var burst = cube.gameObject.AddComponent<ValuableCubeOfKnowledge>();
-        burst.valuableObject = cube.V();
+        burst.valuableObject = cube.ValuableObject();
         burst.FinalBurstApply(800f);
 
         Assert.Equal(600f, Stats().Healed);

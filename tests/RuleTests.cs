@@ -11,7 +11,7 @@ public class RuleTests
 {
     private static (CauseKind Kind, string Source) Resolve(PhysGrabObject item)
     {
-        var cause = LevelTracker.ResolveCause(item.V(), item, out var source);
+        var cause = LevelTracker.ResolveCause(item.ValuableObject(), item, out var source);
         return (cause.Kind, source);
     }
 
@@ -25,11 +25,11 @@ public class RuleTests
         Step();
 
         held.GrabStarted(alice);
-        LevelTracker.OnHurtColliderHit(held.V(), DamageCause.Trap);
+        LevelTracker.OnHurtColliderHit(held.ValuableObject(), DamageCause.Trap);
         Assert.Equal((CauseKind.Trap, "HurtCollider"), Resolve(held));
         // A hit explains one loss only, and only within half a second.
         Assert.Equal((CauseKind.Player, "held"), Resolve(held));
-        LevelTracker.OnHurtColliderHit(held.V(), DamageCause.Trap);
+        LevelTracker.OnHurtColliderHit(held.ValuableObject(), DamageCause.Trap);
         Step(0.6f);
         Assert.Equal((CauseKind.Player, "held"), Resolve(held));
 
