@@ -6,7 +6,7 @@ using static ItemStats.Tests.Game;
 
 namespace ItemStats.Tests;
 
-/// <summary>The rules the jobs rest on: the cause order and windows, the box's split, Finish, Tr.</summary>
+/// <summary>The rules the features rest on: the cause order and windows, the box's split, Finish, Tr.</summary>
 public class RuleTests
 {
     private static (CauseKind Kind, string Source) Resolve(PhysGrabObject item)

@@ -12,7 +12,10 @@ using static ItemStats.Tests.Game;
 
 namespace ItemStats.Tests;
 
-/// <summary>Jobs 18 and 19 and the rules StatsSync rests on, with a raw peer as the other player.</summary>
+/// <summary>
+/// The host sends its figures and a client shows them, and the rules StatsSync rests on, with a raw
+/// peer as the other player.
+/// </summary>
 public class SyncTests
 {
     private const byte SummaryEvent = 171;

@@ -7,8 +7,8 @@ using static ItemStats.Tests.Game;
 
 namespace ItemStats.Tests;
 
-/// <summary>One test a job of ../shared/jobs.md, through the plug-in as Plugin loads it.</summary>
-public class JobTests
+/// <summary>One test for each thing the plug-in does, through the plug-in as Plugin loads it.</summary>
+public class FeatureTests
 {
     [Fact]
     public void Load_AppliesEveryPatchClassAndCreatesTheOverlay()
