@@ -34,7 +34,7 @@ public static class SemiFunc
 public class RunManager : MonoBehaviour
 {
     /// <summary>The event by which the master client's level changes reach the other players.</summary>
-    const byte LevelEvent = 199;
+    public const byte LevelEvent = 199;
 
     public static RunManager instance;
     public bool restarting;

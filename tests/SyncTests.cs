@@ -122,7 +122,7 @@ public class SyncTests
         host.Raise(ProgressEvent, progress);
         Assert.True(StatsSync.TryGetClientProgress(out var first));
 
-        host.Raise(199, (int)LevelKind.Level);
+        host.Raise(RunManager.LevelEvent, (int)LevelKind.Level);
         Assert.False(StatsSync.TryGetClientProgress(out _));
         host.Raise(ProgressEvent, progress);
         Assert.True(StatsSync.TryGetClientProgress(out var second));
